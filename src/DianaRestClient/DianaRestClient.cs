@@ -557,7 +557,7 @@ namespace Soltenia
 				{
 					return true;
 				}
-				if (!FilesUtil.WriteFileBuffer(dataFolder + @"\" + fileName, position, r))
+				if (!FilesUtil.WriteFileBuffer(Path.Combine(dataFolder, fileName), position, r))
 				{
 					return false;
 				}
