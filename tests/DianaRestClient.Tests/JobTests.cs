@@ -95,15 +95,20 @@ namespace DianaRestClient.Tests
             return Path.Combine(_work, "storage", identity, fileName);
         }
 
-        // Export and import run in the background and set their state once started: give them a moment, then poll.
-        private static void WaitWhileBusy(Client client, Func<bool> until = null)
+        private static void WaitUntil(Func<bool> done)
         {
-            Thread.Sleep(until == null ? 300 : 0);
             var deadline = DateTime.Now.AddSeconds(60);
-            while (DateTime.Now < deadline && (until == null ? client.GetState() != 0 && client.GetState() != 5 : !until()))
+            while (DateTime.Now < deadline && !done())
             {
                 Thread.Sleep(10);
             }
+        }
+
+        // Export and import run in the background and set their state once started: give them a moment, then poll.
+        private static void WaitWhileBusy(Client client)
+        {
+            Thread.Sleep(300);
+            WaitUntil(() => client.GetState() == 0 || client.GetState() == 5);
         }
 
         private static void Export(Client client, string identity, string folder, string caption = null, string path = "")
@@ -149,7 +154,7 @@ namespace DianaRestClient.Tests
         {
             var client = StartServerAndConnect();
             Assert.True(client.StartCheckingServerConnection());
-            WaitWhileBusy(client, () => client.GetServerConnectionState() > 1);
+            WaitUntil(() => client.GetServerConnectionState() > 1);
             Assert.Equal(2, client.GetServerConnectionState());
             Assert.Equal("localhost", client.GetCurServerHostName());
             Assert.Equal("10.55.0.1", client.GetCurServerIP());
@@ -165,7 +170,7 @@ namespace DianaRestClient.Tests
             Assert.False(client.GetUsers(out _, out string errorMessage));
             Assert.Equal("Не удалось получить адрес сервера", errorMessage);
             client.StartCheckingServerConnection();
-            WaitWhileBusy(client, () => client.GetServerConnectionState() > 1);
+            WaitUntil(() => client.GetServerConnectionState() > 1);
             Assert.Equal(3, client.GetServerConnectionState());
         }
 
@@ -236,7 +241,7 @@ namespace DianaRestClient.Tests
         {
             var client = StartServerAndConnect();
             client.StartExportExaminee("E", "E", "", Folder("E", Bytes(BlockSize * 48)), null);
-            WaitWhileBusy(client, () => client.GetProgress() > 0);
+            WaitUntil(() => client.GetProgress() > 0);
             Assert.True(client.CancelExport());
             WaitWhileBusy(client);
             Assert.Equal(0, client.GetState());
@@ -265,7 +270,7 @@ namespace DianaRestClient.Tests
             Export(client, "E", Folder("E", Bytes(BlockSize * 48)));
             var target = Folder("imported");
             client.StartImportExaminee("E", 1, target);
-            WaitWhileBusy(client, () => client.GetProgress() > 0);
+            WaitUntil(() => client.GetProgress() > 0);
             Assert.True(client.CancelImport());
             WaitWhileBusy(client);
             Assert.Equal(0, client.GetState());
