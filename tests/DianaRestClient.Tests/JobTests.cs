@@ -270,7 +270,8 @@ namespace DianaRestClient.Tests
             Export(client, "E", Folder("E", Bytes(BlockSize * 48)));
             var target = Folder("imported");
             client.StartImportExaminee("E", 1, target);
-            WaitUntil(() => client.GetProgress() > 0);
+            // The export's progress stands until the import has started: wait for the import's own caption.
+            WaitUntil(() => client.GetProgressCaption().StartsWith("Загружено"));
             Assert.True(client.CancelImport());
             WaitWhileBusy(client);
             Assert.Equal(0, client.GetState());
