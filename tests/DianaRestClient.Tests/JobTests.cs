@@ -111,9 +111,9 @@ namespace DianaRestClient.Tests
             WaitUntil(() => client.GetState() == 0 || client.GetState() == 5);
         }
 
-        private static void Export(Client client, string identity, string folder, string caption = null, string path = "")
+        private static void Export(Client client, string identity, string folder, string caption = null, string path = "", string addFilesListJSON = null)
         {
-            Assert.True(client.StartExportExaminee(caption ?? identity, identity, path, folder, null));
+            Assert.True(client.StartExportExaminee(caption ?? identity, identity, path, folder, addFilesListJSON));
             WaitWhileBusy(client);
             Assert.Equal(0, client.GetState());
         }
@@ -215,9 +215,7 @@ namespace DianaRestClient.Tests
             var folder = Folder("E", big, Bytes(10));
             var extra = Path.Combine(_work, "extra.txt");
             File.WriteAllText(extra, "extra");
-            Assert.True(client.StartExportExaminee("E", "E", "", folder, "[\"" + extra + "\"]"));
-            WaitWhileBusy(client);
-            Assert.Equal(0, client.GetState());
+            Export(client, "E", folder, addFilesListJSON: "[\"" + extra + "\"]");
             Assert.Equal(big, File.ReadAllBytes(Stored("E", "file0")));
             Assert.Equal(Bytes(10), File.ReadAllBytes(Stored("E", "file1")));
             Assert.Equal("extra", File.ReadAllText(Stored("E", "extra.txt")));
