@@ -142,7 +142,7 @@ namespace DianaServer
                     return Ok(Users.Select(u => new { id = u.Id, fio = u.Fio }));
                 case "api/Examinee/AddOrEdit":
                     var data = JObject.Parse(Encoding.UTF8.GetString(body));
-                    var examinee = Examinees.Find(e => (string)e["identity"] == (string)data["identity"]);
+                    var examinee = Find((string)data["identity"]);
                     if (examinee == null)
                     {
                         Examinees.Add(new JObject
@@ -213,26 +213,35 @@ namespace DianaServer
                 case "api/Folder/Content":
                     var path = (query["path"] ?? "").Trim('/');
                     var prefix = path.Length == 0 ? "" : path + "/";
-                    var subPaths = Examinees.Select(e => ((string)e["path"] ?? "").Trim('/'))
-                        .Where(p => p.StartsWith(prefix) && p.Length > prefix.Length);
+                    var subPaths = Examinees.Select(PathOf).Where(p => p.StartsWith(prefix) && p.Length > prefix.Length);
                     return Ok(new
                     {
                         folders = subPaths.Select(p => p.Substring(prefix.Length).Split('/')[0]).Distinct(),
-                        examinees = Examinees.Where(e => ((string)e["path"] ?? "").Trim('/') == path)
+                        examinees = Examinees.Where(e => PathOf(e) == path)
                     });
                 default:
                     return Error("Неизвестный запрос " + route);
             }
         }
 
+        private static JObject Find(string identity)
+        {
+            return Examinees.Find(e => (string)e["identity"] == identity);
+        }
+
         private static JObject Get(string identity)
         {
-            var examinee = Examinees.Find(e => (string)e["identity"] == identity);
+            var examinee = Find(identity);
             if (examinee == null)
             {
                 throw new Exception("Обследование " + identity + " не найдено");
             }
             return examinee;
+        }
+
+        private static string PathOf(JObject examinee)
+        {
+            return ((string)examinee["path"] ?? "").Trim('/');
         }
 
         private static string Folder(string identity)
