@@ -125,7 +125,7 @@ namespace Soltenia
 				{
 					return;
 				}
-				r = httpUtil.SendPutJSONRequest("api/Examinee/StartUpload?identity=" + identity, "", true).Result;
+				r = httpUtil.SendPutJSONRequest("api/Examinee/StartUpload?identity=" + Uri.EscapeDataString(identity), "", true).Result;
 				if (!CheckResponse(r.Result))
 				{
 					_state = STATE_ERROR;
@@ -153,7 +153,7 @@ namespace Soltenia
 				{
 					return;
 				}
-				r = httpUtil.SendGetRequest("api/Examinee/FileHashList?identity=" + identity, true).Result;
+				r = httpUtil.SendGetRequest("api/Examinee/FileHashList?identity=" + Uri.EscapeDataString(identity), true).Result;
 				if (!CheckResponse(r.Result))
 				{
 					_state = STATE_ERROR;
@@ -196,7 +196,7 @@ namespace Soltenia
 				{
 					return;
 				}
-				r = httpUtil.SendPutJSONRequest("api/Examinee/StopUpload?identity=" + identity, JsonConvert.SerializeObject(filesWithHash), true).Result;
+				r = httpUtil.SendPutJSONRequest("api/Examinee/StopUpload?identity=" + Uri.EscapeDataString(identity), JsonConvert.SerializeObject(filesWithHash), true).Result;
 				if (!CheckResponse(r.Result))
 				{
 					_state = STATE_ERROR;
@@ -204,6 +204,10 @@ namespace Soltenia
 			}
 			catch (Exception)
 			{
+				if (_state == STATE_EXPORT)
+				{
+					_state = STATE_ERROR;
+				}
 			}
 			finally
 			{
@@ -252,9 +256,9 @@ namespace Soltenia
 				if (FilesUtil.ReadFileBuffer(fileName, position, UPLOAD_BLOCK_SIZE, out buffer))
 				{
 					var parameters = string.Format("Identity={0}&Position={1}&FileName={2}",
-						examinee.Identity,
+						Uri.EscapeDataString(examinee.Identity),
 						position,
-						Path.GetFileName(fileName));
+						Uri.EscapeDataString(Path.GetFileName(fileName)));
 					var r = httpUtil.SendPutByteArrayRequest("api/Examinee/Upload?" + parameters, buffer, true).Result;
 					if (!CheckResponse(r.Result))
 					{
@@ -264,6 +268,10 @@ namespace Soltenia
 					//Изменение показателя загруженности
 					_bytesTransfered += buffer.Length;
 					_progressCaption = "Сохранено " + FilesUtil.GetReadableFileSize(_bytesTransfered) + " из " + FilesUtil.GetReadableFileSize(_bytesForTransfer);
+				}
+				else
+				{
+					return false;
 				}
 				if(_state != STATE_EXPORT)
 				{
@@ -305,7 +313,7 @@ namespace Soltenia
 		public int GetState() => _state;
 
 		public bool GetExaminees(string sortBy, string sortType, int offset, int count
-			, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] int[] users, out string listJSON, out string errorMessage)
+			, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] users, out string listJSON, out string errorMessage)
 		{
 			listJSON = null;
 			errorMessage = null;
@@ -345,7 +353,7 @@ namespace Soltenia
 			return true;
 		}
 
-		public bool GetExamineesCount([MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] int[] users, out int count, out string errorMessage)
+		public bool GetExamineesCount([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] users, out int count, out string errorMessage)
 		{
 			count = 0;
 			errorMessage = null;
@@ -389,7 +397,7 @@ namespace Soltenia
 				return false;
 			}
 			var httpUtil = new HTTPCommunicationUtil(_baseAddr, _login, _password);
-			var r = httpUtil.SendPostJSONRequest("api/Examinee/Delete?identity=" + identity, null, true).Result;
+			var r = httpUtil.SendPostJSONRequest("api/Examinee/Delete?identity=" + Uri.EscapeDataString(identity), null, true).Result;
 
 			if (string.IsNullOrEmpty(r.Result))
 			{
@@ -414,7 +422,7 @@ namespace Soltenia
 
 		public bool StartImportExaminee(string identity, int userId, string dataFolder)
 		{
-			if (_state != STATE_IDLE)
+			if ((_state != STATE_IDLE) && (_state != STATE_ERROR))
 			{
 				return false;
 			}
@@ -439,18 +447,20 @@ namespace Soltenia
 				string errorMessage;
 				if (!UpdateServerHost(out errorMessage))
 				{
+					_state = STATE_ERROR;
 					return;
 				}
 				var httpUtil = new HTTPCommunicationUtil(_baseAddr, _login, _password);
 
 				//получить список файлов для загрузки
 				var r = httpUtil.SendGetRequest(string.Format("api/Examinee/FileList?identity={0}&userId={1}",
-					identity,
+					Uri.EscapeDataString(identity),
 					userId
 				), true).Result;
 
 				if (!CheckResponse(r.Result))
 				{
+					_state = STATE_ERROR;
 					return;
 				}
 
@@ -462,11 +472,13 @@ namespace Soltenia
 				var fileNamesList = StringListResponseParser.Deserialize(r.Result);
 				if (fileNamesList == null)
 				{
+					_state = STATE_ERROR;
 					return;
 				}
 				Dictionary<string, long> filesList;
 				if (!PrepareForImport(httpUtil, identity, userId, fileNamesList.Result, out filesList))
 				{
+					_state = STATE_ERROR;
 					return;
 				}
 
@@ -479,7 +491,11 @@ namespace Soltenia
 				//Загрузить каждый файл
 				foreach (var pair in filesList)
 				{
-					ImportFile(httpUtil, identity, userId, dataFolder, pair.Key, pair.Value);
+					if (!ImportFile(httpUtil, identity, userId, dataFolder, pair.Key, pair.Value))
+					{
+						_state = STATE_ERROR;
+						return;
+					}
 					if (_state != STATE_IMPORT)
 					{
 						return;
@@ -488,7 +504,10 @@ namespace Soltenia
 			}
 			finally
 			{
-				_state = STATE_IDLE;
+				if (_state != STATE_ERROR)
+				{
+					_state = STATE_IDLE;
+				}
 			}
 		}
 
@@ -519,9 +538,9 @@ namespace Soltenia
 		{
 			fileSize = 0;
 			var r = httpUtil.SendGetRequest(string.Format("api/Examinee/FileSize?identity={0}&userId={1}&fileName={2}",
-				identity,
+				Uri.EscapeDataString(identity),
 				userId,
-				fileName
+				Uri.EscapeDataString(fileName)
 			), true).Result;
 
 			if (!CheckResponse(r.Result))
@@ -546,10 +565,10 @@ namespace Soltenia
 			{
 				long size = Math.Min(totalSize - position, DOWNLOAD_BLOCK_SIZE);
 				var parameters = string.Format("identity={0}&userId={1}&fileName={2}&position={3}&size={4}", 
-						identity, userId, fileName, position, size);
+						Uri.EscapeDataString(identity), userId, Uri.EscapeDataString(fileName), position, size);
 				var r = httpUtil.SendGetByteArrayRequest("api/Examinee/Download?" + parameters, true).Result;
 
-				if (r.Length != size)
+				if (r?.Length != size)
 				{
 					return false;
 				}
@@ -720,7 +739,7 @@ namespace Soltenia
 			}
 
 			var httpUtil = new HTTPCommunicationUtil(_baseAddr, _login, _password);
-			var r = httpUtil.SendGetRequest("api/Folder/Content?path=" + path, true).Result;
+			var r = httpUtil.SendGetRequest("api/Folder/Content?path=" + Uri.EscapeDataString(path), true).Result;
 
 			if (string.IsNullOrEmpty(r.Result))
 			{
@@ -829,7 +848,16 @@ namespace Soltenia
 		{
 			foreach (var hostName in _knownHosts)
 			{
-				SendSearchRequestFromIP(IPAddress.Parse(hostName), ipAddress);
+				try
+				{
+					foreach (var address in Dns.GetHostAddresses(hostName))
+					{
+						SendSearchRequestFromIP(address, ipAddress);
+					}
+				}
+				catch (Exception)
+				{
+				}
 			}
 		}
 
@@ -901,7 +929,7 @@ namespace Soltenia
 				return;
 			}
 
-			_listenClient.Close();
+			_listenClient?.Close();
 
 			_listenThread.Abort();
 			_listenThread.Join(5000);
@@ -1011,7 +1039,7 @@ namespace Soltenia
 				return;
 			}
 
-			_listenGetServerClient.Close();
+			_listenGetServerClient?.Close();
 
 			_listenGetServerThread.Abort();
 			_listenGetServerThread.Join(5000);
@@ -1160,7 +1188,7 @@ namespace Soltenia
 				string line;
 				while ((line = sr.ReadLine()) != null)
 				{
-					var regex = new Regex(@"\s*((([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])+)\s+" + hostName);
+					var regex = new Regex(@"\s*((([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])+)\s+" + Regex.Escape(hostName) + @"(?!\S)");
 					var matches = regex.Matches(line);
 					if (matches.Count > 0 && matches[0].Groups.Count > 1)
 					{
@@ -1177,6 +1205,11 @@ namespace Soltenia
 		public bool WriteHostIP(string hostName, string ipAddr, out string errorMessage)
 		{
 			errorMessage = null;
+			if (Uri.CheckHostName(hostName) != UriHostNameType.Dns)
+			{
+				errorMessage = "Недопустимое имя хоста";
+				return false;
+			}
 
 			string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc\hosts");
 			var lines = File.ReadAllLines(path);
@@ -1189,7 +1222,7 @@ namespace Soltenia
 					foreach (var line in lines)
 					{
 						string resultLine;
-						if (Regex.Matches(line, @"\s*((([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])+)\s+" + hostName).Count > 0)
+						if (Regex.Matches(line, @"\s*((([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])+)\s+" + Regex.Escape(hostName) + @"(?!\S)").Count > 0)
 						{
 							resultLine = ipAddr + " " + hostName;
 							isChanged = true;

@@ -25,10 +25,10 @@ namespace Soltenia
         int GetState();
 
         [DispId(7)]
-        bool GetExaminees(string sortBy, string sortType, int offset, int count, [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] int[] users, out string listJSON, out string errorMessage);
+        bool GetExaminees(string sortBy, string sortType, int offset, int count, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] users, out string listJSON, out string errorMessage);
 
         [DispId(8)]
-        bool GetExamineesCount([MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)] int[] users, out int count, out string errorMessage);
+        bool GetExamineesCount([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_I4)] int[] users, out int count, out string errorMessage);
 
         [DispId(9)]
         bool DeleteExaminee(string identity, out string errorMessage);

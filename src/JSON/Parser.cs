@@ -90,7 +90,7 @@ namespace DianaRestClient.JSON
             {
                 if (str.Length > 0)
                     str.Append("&"); ;
-                str.Append(key + "=" + dict[key]?.ToString());
+                str.Append(key + "=" + Uri.EscapeDataString(dict[key]?.ToString() ?? ""));
             }
 
             return str.ToString();

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -142,6 +144,7 @@ namespace DianaRestClient.Tests
             StartServer();
             var client = Connect();
             client.AddKnownHost("10.55.0.1");
+            client.AddKnownHost("localhost");
             client.StartServerSearch();
             Thread.Sleep(1500);
             client.GetServerList(out string listJSON);
@@ -172,6 +175,15 @@ namespace DianaRestClient.Tests
             client.StartCheckingServerConnection();
             WaitUntil(() => client.GetServerConnectionState() > 1);
             Assert.Equal(3, client.GetServerConnectionState());
+            // Another program holds the client's UDP port: neither the lookup nor the search can listen.
+            using (var holder = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                holder.Bind(new IPEndPoint(IPAddress.Any, 55556));
+                Assert.False(client.GetUsers(out _, out errorMessage));
+                Assert.Equal("Не удалось получить адрес сервера", errorMessage);
+                Assert.True(client.StartServerSearch());
+                client.StopServerSearch();
+            }
         }
 
         [Fact]
@@ -197,6 +209,8 @@ namespace DianaRestClient.Tests
             client.StartExportExaminee("E", "E", "", Folder("E", Bytes(10)), null);
             WaitWhileBusy(client);
             Assert.Equal(5, client.GetState());
+            Assert.True(client.StartImportExaminee("E", 1, Folder("imported")));
+            WaitWhileBusy(client);
         }
 
         [Fact]
@@ -220,6 +234,16 @@ namespace DianaRestClient.Tests
             Assert.Equal(Bytes(10), File.ReadAllBytes(Stored("E", "file1")));
             Assert.Equal("extra", File.ReadAllText(Stored("E", "extra.txt")));
             Assert.Equal(1f, client.GetProgress());
+            // A missing folder, and a file removed while it uploads, end the export in error.
+            client.StartExportExaminee("M", "M", "", Path.Combine(_work, "missing"), null);
+            WaitWhileBusy(client);
+            Assert.Equal(5, client.GetState());
+            var removed = Folder("R", Bytes(BlockSize * 48));
+            client.StartExportExaminee("R", "R", "", removed, null);
+            WaitUntil(() => client.GetProgress() > 0);
+            File.Delete(Path.Combine(removed, "file0"));
+            WaitWhileBusy(client);
+            Assert.Equal(5, client.GetState());
         }
 
         [Fact]
@@ -253,12 +277,22 @@ namespace DianaRestClient.Tests
         {
             var client = StartServerAndConnect();
             var big = Bytes(BlockSize * 2 + 100);
-            Export(client, "E", Folder("E", big, Bytes(10)));
+            var folder = Folder("E", big, Bytes(10));
+            File.WriteAllText(Path.Combine(folder, "R&D #1.txt"), "notes");
+            Export(client, "R&D", folder);
             var target = Folder("imported");
-            Assert.True(client.StartImportExaminee("E", 1, target));
+            Assert.True(client.StartImportExaminee("R&D", 1, target));
             WaitWhileBusy(client);
+            Assert.Equal(0, client.GetState());
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(target, "file0")));
             Assert.Equal(Bytes(10), File.ReadAllBytes(Path.Combine(target, "file1")));
+            Assert.Equal("notes", File.ReadAllText(Path.Combine(target, "R&D #1.txt")));
+            client.StartImportExaminee("R&D", 1, Path.Combine(_work, "missing"));
+            WaitWhileBusy(client);
+            Assert.Equal(5, client.GetState());
+            Assert.True(client.StartImportExaminee("X", 1, target));
+            WaitWhileBusy(client);
+            Assert.Equal(5, client.GetState());
         }
 
         [Fact]
@@ -321,11 +355,11 @@ namespace DianaRestClient.Tests
         public void J11_DeleteExaminee()
         {
             var client = StartServerAndConnect();
-            Export(client, "E", Folder("E", Bytes(10)));
-            Assert.True(client.DeleteExaminee("E", out _));
-            Assert.False(Directory.Exists(Stored("E")));
-            Assert.False(client.DeleteExaminee("E", out string errorMessage));
-            Assert.Equal("Обследование E не найдено", errorMessage);
+            Export(client, "R&D", Folder("E", Bytes(10)));
+            Assert.True(client.DeleteExaminee("R&D", out _));
+            Assert.False(Directory.Exists(Stored("R&D")));
+            Assert.False(client.DeleteExaminee("R&D", out string errorMessage));
+            Assert.Equal("Обследование R&D не найдено", errorMessage);
         }
 
         [Fact]
@@ -334,24 +368,27 @@ namespace DianaRestClient.Tests
             var client = StartServerAndConnect();
             Export(client, "a", Folder("a"), "Alpha", "A");
             Export(client, "b", Folder("b"), "Beta", "A/B");
-            Export(client, "c", Folder("c"), "Gamma", "C");
+            Export(client, "c", Folder("c"), "Gamma", "R&D");
             Assert.True(client.GetFolderContent("A", out string contentJSON, out _));
             var content = JObject.Parse(contentJSON);
             Assert.Equal(new[] { "B" }, content["folders"].Select(f => (string)f));
             Assert.Equal(new[] { "Alpha" }, Captions(content["examinees"].ToString()));
+            Assert.True(client.GetFolderContent("R&D", out contentJSON, out _));
+            Assert.Equal(new[] { "Gamma" }, Captions(JObject.Parse(contentJSON)["examinees"].ToString()));
         }
 
         [Fact]
         public void J13_HostIPIsWrittenAndRead()
         {
             var client = new Client();
+            File.WriteAllText(HostsFile, "10.9.9.9 diana-old\n");
             Assert.False(client.ReadHostIP("diana", out _, out string errorMessage));
             Assert.Equal("Имя хоста не найдено", errorMessage);
             Assert.True(client.WriteHostIP("diana", "10.1.2.3", out _));
             Assert.True(client.WriteHostIP("diana", "10.1.2.4", out _));
             Assert.True(client.ReadHostIP("diana", out string ipAddr, out _));
             Assert.Equal("10.1.2.4", ipAddr);
-            Assert.Single(File.ReadAllLines(HostsFile));
+            Assert.Equal(new[] { "10.9.9.9 diana-old", "10.1.2.4 diana" }, File.ReadAllLines(HostsFile));
         }
 
         [Fact]
