@@ -24,7 +24,7 @@ namespace DianaRestClientExample
             }
             Console.WriteLine("connection state " + client.GetServerConnectionState() + ", host " + client.GetCurServerHostName() + ", IP " + client.GetCurServerIP());
 
-            var name = Path.GetFileName(Path.GetFullPath(args[3]).TrimEnd('/'));
+            var name = Path.GetFileName(Path.GetFullPath(args[3]).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             Console.WriteLine("StartExportExaminee: " + client.StartExportExaminee(name, name, "Examples", args[3], null));
             Wait(client);
             Console.WriteLine("export state " + client.GetState() + ": " + client.GetProgressCaption());
