@@ -1188,7 +1188,7 @@ namespace Soltenia
 				string line;
 				while ((line = sr.ReadLine()) != null)
 				{
-					var regex = new Regex(@"\s*((([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])+)\s+" + Regex.Escape(hostName) + @"(?!\S)");
+					var regex = new Regex(@"\s*((" + IP_ADDR_PATTERN + @")\s+" + Regex.Escape(hostName) + @"(?!\S)");
 					var matches = regex.Matches(line);
 					if (matches.Count > 0 && matches[0].Groups.Count > 1)
 					{
@@ -1222,7 +1222,7 @@ namespace Soltenia
 					foreach (var line in lines)
 					{
 						string resultLine;
-						if (Regex.Matches(line, @"\s*((([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])\.){3}([0-9]|[1-9][0-9]|1[0-9]{2}|2[0-4][0-9]|25[0-5])+)\s+" + Regex.Escape(hostName) + @"(?!\S)").Count > 0)
+						if (Regex.Matches(line, @"\s*((" + IP_ADDR_PATTERN + @")\s+" + Regex.Escape(hostName) + @"(?!\S)").Count > 0)
 						{
 							resultLine = ipAddr + " " + hostName;
 							isChanged = true;
