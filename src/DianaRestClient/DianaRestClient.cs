@@ -560,10 +560,9 @@ namespace Soltenia
 		private bool ImportFile(HTTPCommunicationUtil httpUtil, string identity, int userId, string dataFolder, string fileName, long fileSize)
 		{
 			long position = 0;
-			long totalSize = fileSize;
-			while (position < totalSize)
+			while (position < fileSize)
 			{
-				long size = Math.Min(totalSize - position, DOWNLOAD_BLOCK_SIZE);
+				long size = Math.Min(fileSize - position, DOWNLOAD_BLOCK_SIZE);
 				var parameters = string.Format("identity={0}&userId={1}&fileName={2}&position={3}&size={4}", 
 						Uri.EscapeDataString(identity), userId, Uri.EscapeDataString(fileName), position, size);
 				var r = httpUtil.SendGetByteArrayRequest("api/Examinee/Download?" + parameters, true).Result;

@@ -89,7 +89,7 @@ namespace DianaRestClient.JSON
             foreach (var key in dict.Keys)
             {
                 if (str.Length > 0)
-                    str.Append("&"); ;
+                    str.Append("&");
                 str.Append(key + "=" + Uri.EscapeDataString(dict[key]?.ToString() ?? ""));
             }
 

@@ -380,12 +380,10 @@ namespace DianaRestClient.Utils
 
         public async Task<bool> AuthorizeAsync()
         {
-            var res = await Task<bool>.Factory.StartNew(() =>
+            return await Task<bool>.Factory.StartNew(() =>
             {
                 return Authorize();
             });
-
-            return res;
         }
 
         private bool Authorize()
