@@ -126,7 +126,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J1_ServerSearchFindsTheServer()
+        public void ServerSearchFindsTheServer()
         {
             StartServer();
             var client = Connect();
@@ -153,7 +153,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J2_ConnectionCheckWritesTheHostsFile()
+        public void ConnectionCheckWritesTheHostsFile()
         {
             var client = StartServerAndConnect();
             Assert.True(client.StartCheckingServerConnection());
@@ -187,7 +187,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J3_FirstUserIsCreatedThenSignsIn()
+        public void FirstUserIsCreatedThenSignsIn()
         {
             StartServer();
             var client = Connect();
@@ -214,7 +214,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J4_UsersAreListed()
+        public void UsersAreListed()
         {
             var client = StartServerAndConnect();
             Assert.True(client.GetUsers(out string listJSON, out _));
@@ -222,7 +222,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J5_ExportStoresTheFiles()
+        public void ExportStoresTheFiles()
         {
             var client = StartServerAndConnect();
             var big = Bytes(BlockSize * 2 + 100);
@@ -259,7 +259,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J6_CancelExportDeletesTheExaminee()
+        public void CancelExportDeletesTheExaminee()
         {
             var client = StartServerAndConnect();
             client.StartExportExaminee("E", "E", "", Folder("E", Bytes(BlockSize * 48)), null);
@@ -273,7 +273,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J7_ImportDownloadsTheFiles()
+        public void ImportDownloadsTheFiles()
         {
             var client = StartServerAndConnect();
             var big = Bytes(BlockSize * 2 + 100);
@@ -296,7 +296,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J8_CancelImportStopsTheDownload()
+        public void CancelImportStopsTheDownload()
         {
             var client = StartServerAndConnect();
             Export(client, "E", Folder("E", Bytes(BlockSize * 48)));
@@ -311,7 +311,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J9_OnePageOfExamineesAndTheirCount()
+        public void OnePageOfExamineesAndTheirCount()
         {
             var client = StartServerAndConnect();
             Export(client, "b", Folder("b"), "Beta");
@@ -342,7 +342,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J10_SignedInUsersExaminees()
+        public void SignedInUsersExaminees()
         {
             var client = StartServerAndConnect();
             Export(client, "a", Folder("a"), "Alpha");
@@ -352,7 +352,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J11_DeleteExaminee()
+        public void DeleteExaminee()
         {
             var client = StartServerAndConnect();
             Export(client, "R&D", Folder("E", Bytes(10)));
@@ -363,7 +363,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J12_FolderContent()
+        public void FolderContent()
         {
             var client = StartServerAndConnect();
             Export(client, "a", Folder("a"), "Alpha", "A");
@@ -378,7 +378,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J13_HostIPIsWrittenAndRead()
+        public void HostIPIsWrittenAndRead()
         {
             var client = new Client();
             File.WriteAllText(HostsFile, "10.9.9.9 diana-old\n");
@@ -392,7 +392,7 @@ namespace DianaRestClient.Tests
         }
 
         [Fact]
-        public void J15_Version()
+        public void Version()
         {
             Assert.True(new Client().GetVersion(out string version));
             Assert.Equal(typeof(Client).Assembly.GetName().Version.ToString(), version);
