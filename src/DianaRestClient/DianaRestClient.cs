@@ -1175,6 +1175,12 @@ namespace Soltenia
 			return true;
 		}
 
+		//Строка файла hosts: IP-адрес и имя хоста целиком
+		private static string HostLinePattern(string hostName)
+		{
+			return @"\s*((" + IP_ADDR_PATTERN + @")\s+" + Regex.Escape(hostName) + @"(?!\S)";
+		}
+
 		public bool ReadHostIP(string hostName, out string ipAddr, out string errorMessage)
 		{
 			ipAddr = null;
@@ -1187,7 +1193,7 @@ namespace Soltenia
 				string line;
 				while ((line = sr.ReadLine()) != null)
 				{
-					var regex = new Regex(@"\s*((" + IP_ADDR_PATTERN + @")\s+" + Regex.Escape(hostName) + @"(?!\S)");
+					var regex = new Regex(HostLinePattern(hostName));
 					var matches = regex.Matches(line);
 					if (matches.Count > 0 && matches[0].Groups.Count > 1)
 					{
@@ -1221,7 +1227,7 @@ namespace Soltenia
 					foreach (var line in lines)
 					{
 						string resultLine;
-						if (Regex.Matches(line, @"\s*((" + IP_ADDR_PATTERN + @")\s+" + Regex.Escape(hostName) + @"(?!\S)").Count > 0)
+						if (Regex.Matches(line, HostLinePattern(hostName)).Count > 0)
 						{
 							resultLine = ipAddr + " " + hostName;
 							isChanged = true;
